@@ -1,0 +1,202 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace IPChanger.Connectors
+{
+    /// <summary>
+    /// USB implementation of IConnector that forwards every call to one native connector instance.
+    /// Dispose releases that instance; no finalizer is declared, so skipping Dispose leaves it
+    /// allocated.
+    /// </summary>
+    class USBConnector : IConnector, IDisposable
+    {
+        #region Dll
+        /// <summary>
+        /// Resolved by file name only, so the native library must sit where the loader searches,
+        /// usually beside the executable.
+        /// </summary>
+        private const string DLLPATH = "ConnectorAPI.dll";
+
+        /// <summary>
+        /// The struct is passed by value, so its field order and sizes must stay in step with the
+        /// native definition.
+        /// </summary>
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_createInstance", CallingConvention = CallingConvention.StdCall)]
+        protected static extern IntPtr createInstance(instanceparams param);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_destroyInstance", CallingConvention = CallingConvention.StdCall)]
+        protected static extern void destroyInstance(IntPtr instance);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_openConnection", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool openConnection(IntPtr instance, string address);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_closeConnection", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool closeConnection(IntPtr instance);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_accessRegister", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool accessRegister(IntPtr instance, REGOP op, byte index, ushort reg, ref ushort data);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_ipReader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool ipReader(IntPtr instance, ref uint IP);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_maskReader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool maskReader(IntPtr instance, ref uint mask);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_gatewayReader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool gatewayReader(IntPtr instance, ref uint gateIp);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_boardIdReader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool boardIdReader(IntPtr instance, ref ushort bid);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_ipChanger", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool ipChanger(IntPtr instance, uint IP);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_maskChanger", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool maskChanger(IntPtr instance, uint mask);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_gatewayChanger", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool gatewayChanger(IntPtr instance, uint gateIp);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_MACAddrReader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool MACAddrReader(IntPtr instance, ref UInt64 macAddr);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_getMLDevices", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool GetMlDevices(int[] devices);
+
+        [DllImport(DLLPATH, EntryPoint = "mlconnector_bootLoader", CallingConvention = CallingConvention.StdCall)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        protected static extern bool bootLoader(IntPtr instance, byte read_write, byte index, ushort reg, ref ushort data);
+        #endregion
+
+        /// <summary>
+        /// Handle owned by this object; IntPtr.Zero after Dispose. The other methods pass it
+        /// without a check, so they must not be called after Dispose.
+        /// </summary>
+        protected IntPtr instance;
+
+        public instanceparams param;
+
+        public USBConnector(int index, int devInstance)
+        {
+            // Only these three fields reach createInstance, so they must all be set before the
+            // call.
+            param.type = CONNECTORTYPE.USB;
+            param.pid_vid = index;
+            param.instance = devInstance;
+
+            // The result is not checked; a failed creation leaves a zero handle that later calls
+            // still pass on.
+            instance = createInstance(param);
+        }
+
+        public bool AccessRegister(REGOP op, byte index, ushort reg, ref ushort data)
+        {
+            return accessRegister(this.instance, op, index, reg, ref data);
+        }
+
+        public bool Connect(string address)
+        {
+            return openConnection(this.instance, address);
+        }
+
+        public bool Disconnect()
+        {
+            return closeConnection(this.instance);
+        }
+
+        public void Dispose()
+        {
+            // The guard makes a second Dispose a no-op instead of destroying the same handle
+            // twice.
+            if (this.instance != IntPtr.Zero)
+            {
+                destroyInstance(this.instance);
+                // Cleared right after destruction so a later Dispose does not reuse a freed
+                // handle.
+                instance = IntPtr.Zero;
+            }
+        }
+
+        public bool ReadIP(ref uint ip)
+        {
+            return ipReader(this.instance, ref ip);
+        }
+
+        public bool ReadMask(ref uint mask)
+        {
+            return maskReader(this.instance, ref mask);
+        }
+
+        public bool ReadGateway(ref uint gateIp)
+        {
+            return gatewayReader(this.instance, ref gateIp);
+        }
+
+        public bool ReadBoardId(ref ushort bid)
+        {
+            return boardIdReader(this.instance, ref bid);
+        }
+
+        public bool WriteIP(uint IP)
+        {
+            return ipChanger(this.instance, IP);
+
+        }
+
+        public bool WriteMask(uint mask)
+        {
+            return maskChanger(this.instance, mask);
+
+        }
+
+        public bool WriteGateway(uint gateIp)
+        {
+            return gatewayChanger(this.instance, gateIp);
+        }
+
+        public bool ReadMACAddress(ref UInt64 MACAddr)
+        {
+            return MACAddrReader(this.instance, ref MACAddr);
+        }
+
+        /// <summary>
+        /// Static because device listing needs no instance; it can run before any connector is
+        /// created.
+        /// </summary>
+        public static bool GetterMlDevices(int[] devices)
+        {
+            return GetMlDevices(devices);
+        }
+
+        /// <summary>
+        /// Compatible-mode IP access is not offered over this connector; callers must not route it
+        /// here.
+        /// </summary>
+        public bool ReadIpCompatibleMode(ref uint IP)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool WriteIpCompatibleMode(uint IP)
+        {
+            throw new NotSupportedException();
+        }
+
+        public bool Startbootloader(byte read_write, byte index, ushort reg, ref ushort data)
+        {
+            return bootLoader(this.instance, read_write, index, reg, ref data);
+        }
+    }
+}
