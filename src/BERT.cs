@@ -1,0 +1,9 @@
+namespace IPChanger
+{
+    /// <summary>
+    /// The instrument the dialog configures; IPConfiguration only holds a field of this type.
+    /// </summary>
+    class BERT
+    {
+    }
+}
