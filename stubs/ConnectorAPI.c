@@ -32,18 +32,19 @@ typedef struct {
 typedef struct { int number; char ip[16], mask[16], gateway[16], mac[18]; unsigned bid; } device;
 
 static char lines[MAX_LINES][256];
+static int line_count;
 
 /* Reads devices.txt into lines; returns the number of lines, -1 without the file. */
 static int load(void)
 {
     FILE *f = fopen(DEVICES_FILE, "r");
-    int n = 0;
+    line_count = 0;
     if (!f)
         return -1;
-    while (n < MAX_LINES && fgets(lines[n], sizeof lines[n], f))
-        n++;
+    while (line_count < MAX_LINES && fgets(lines[line_count], sizeof lines[line_count], f))
+        line_count++;
     fclose(f);
-    return n;
+    return line_count;
 }
 
 static bool parse(int line, device *d)
@@ -72,17 +73,14 @@ static bool current(connector *c, device *d)
     return c->line >= 0 && load() > c->line && parse(c->line, d);
 }
 
-/* Writes the connected instrument's line back with d, the other lines as they were. */
+/* Writes the connected instrument's line back with d, the other lines as current() read them. */
 static bool store(connector *c, const device *d)
 {
-    int n = load();
     FILE *f;
-    if (c->line < 0 || n <= c->line)
-        return false;
     snprintf(lines[c->line], sizeof lines[c->line], "%d %s %s %s %s %u\n", d->number, d->ip, d->mask, d->gateway, d->mac, d->bid);
     if (!(f = fopen(DEVICES_FILE, "w")))
         return false;
-    for (int i = 0; i < n; i++)
+    for (int i = 0; i < line_count; i++)
         fputs(lines[i], f);
     return fclose(f) == 0;
 }
