@@ -71,7 +71,7 @@ namespace IPChanger
       InitializeComponent();
       conn = connector;
       // This copies the caller's value once at construction. Later changes to the caller's
-      // variable are not seen here, and nothing in this class writes it back.
+      // variable are not seen here; a change sets restart for the caller to read.
       restart_ = Restart;
     }
 
@@ -265,8 +265,13 @@ namespace IPChanger
       try
       {
         this.SetGUIEnabled(false);
-        // These fields are passed on without ConnectionUtil.validateIP, unlike the single-field
-        // Change buttons.
+        if (!ConnectionUtil.validateIP(this.tb_IP.Text))
+          throw new WrongIP();
+        if (!ConnectionUtil.validateIP(this.tb_Mask.Text))
+          throw new WrongNetMask();
+        if (!ConnectionUtil.validateIP(this.tb_Gatew.Text))
+          throw new WrongGateway();
+
         NetConfig newConfig = new NetConfig()
         {
           IP = this.tb_IP.Text,
@@ -279,6 +284,18 @@ namespace IPChanger
           this.GUIState_AfterChange();
           this.closeIPConf = true;
         }
+      }
+      catch (WrongIP err)
+      {
+        MessageBox.Show("Invalid IP", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+      }
+      catch (WrongNetMask err)
+      {
+        MessageBox.Show("Invalid network mask", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+      }
+      catch (WrongGateway err)
+      {
+        MessageBox.Show("Invalid Gateway IP", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
       }
       catch (NetConfigError err)
       {
@@ -298,10 +315,8 @@ namespace IPChanger
     {
       this.SetGUIEnabled(false);
       // Awaiting this trivial task gives control back to the dispatcher before the read starts.
-      // LoadNetConfig is async void, so SetGUIEnabled(true) below runs without waiting for the
-      // read to finish.
       await Task.Run(() => { return false; });
-      this.LoadNetConfig();
+      await this.LoadNetConfig();
       this.SetGUIEnabled(true);
     }
 
@@ -474,21 +489,17 @@ namespace IPChanger
     }
     #endregion
 
-    private async void LoadNetConfig()
+    private async Task LoadNetConfig()
     {
       try
       {
         CancellationToken token = new CancellationTokenSource(30000).Token;
-
-        System.Threading.Thread TaskThread = null;
 
         // getNetConfig returns a Task, and Task.Run unwraps it, so netConfig completes only when
         // all four reads have finished. The token cancels only a start that has not yet happened,
         // after 30 s.
         Task<NetConfig> netConfig = Task.Run(() =>
         {
-          // Saving a reference of Thread in order to Abort if it gets hang
-          TaskThread = System.Threading.Thread.CurrentThread;
           return this.getNetConfig();
         },
         token);
@@ -499,13 +510,9 @@ namespace IPChanger
         // Awaits for the first Task to finish or timeout and sets one to finishedTask
         Task finishedTask = await Task.WhenAny(timeout, netConfig);
 
-        // If it timeouts, abort it
-        if (finishedTask == timeout)
-        {
-          if (TaskThread != null && TaskThread.IsAlive)
-            TaskThread.Abort();
-        }
-        else if (netConfig.Status == TaskStatus.RanToCompletion)
+        // If it timeouts, the read fails. A read that hangs in the device call can't be aborted, so
+        // it is left to end on its own.
+        if (finishedTask != timeout && netConfig.Status == TaskStatus.RanToCompletion)
         {
           this.tb_IP.Text = netConfig.Result.IP;
           this.tb_Mask.Text = netConfig.Result.NetMask;
@@ -569,6 +576,7 @@ namespace IPChanger
 
     private void GUIState_AfterChange()
     {
+      this.restart_ = true;
       MessageBox.Show("Please reboot the device to apply changes.", "Changes have been detected.", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
