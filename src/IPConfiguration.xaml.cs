@@ -463,9 +463,9 @@ namespace IPChanger
     private async Task<bool> changeNetMaskAsync(string mask)
     {
       ushort maskMSB = 0x00;
-      ushort mashLSB = 0x00;
-      this.ipComponents(mask, ref maskMSB, ref mashLSB);
-      uint address = (((uint)maskMSB << 16) | mashLSB);
+      ushort maskLSB = 0x00;
+      this.ipComponents(mask, ref maskMSB, ref maskLSB);
+      uint address = (((uint)maskMSB << 16) | maskLSB);
 
       bool ret = await Task.Run(() => { return this.conn.WriteMask(address); });
       if (!ret)
