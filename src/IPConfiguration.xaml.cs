@@ -332,13 +332,13 @@ namespace IPChanger
 
     private string getMACString(ushort MAC_HSB, ushort MAC_MSB, ushort MAC_LSB)
     {
-      byte[] MACOctetsHLSB = BitConverter.GetBytes(MAC_HSB);
+      byte[] MACOctetsHSB = BitConverter.GetBytes(MAC_HSB);
       byte[] MACOctetsMSB = BitConverter.GetBytes(MAC_MSB);
       byte[] MACOctetsLSB = BitConverter.GetBytes(MAC_LSB);
 
       // The words are printed from LSB down to HSB, each low byte first. So MAC_HSB = 0xAABB,
       // MAC_MSB = 0xCCDD and MAC_LSB = 0xEEFF print as "FF-EE-DD-CC-BB-AA".
-      string ret = string.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", MACOctetsLSB[0], MACOctetsLSB[1], MACOctetsMSB[0], MACOctetsMSB[1], MACOctetsHLSB[0], MACOctetsHLSB[1]);
+      string ret = string.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", MACOctetsLSB[0], MACOctetsLSB[1], MACOctetsMSB[0], MACOctetsMSB[1], MACOctetsHSB[0], MACOctetsHSB[1]);
       return ret;
     }
     #endregion
@@ -399,11 +399,11 @@ namespace IPChanger
 
       // Only the low 48 bits of the device value are used, as three 16-bit words. Any bits above
       // bit 47 are dropped.
-      ushort MSB = (ushort)((MACAddr_ >> 32) & 0x00FFFF);
-      ushort MLSB = (ushort)((MACAddr_ >> 16) & 0x00FFFF);
+      ushort HSB = (ushort)((MACAddr_ >> 32) & 0x00FFFF);
+      ushort MSB = (ushort)((MACAddr_ >> 16) & 0x00FFFF);
       ushort LSB = (ushort)((MACAddr_) & 0x00FFFF);
 
-      return this.getMACString(MSB, MLSB, LSB);
+      return this.getMACString(HSB, MSB, LSB);
     }
 
     private async Task<bool> setNetConfigAsync(NetConfig conf)
