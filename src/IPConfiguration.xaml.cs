@@ -326,8 +326,7 @@ namespace IPChanger
       byte[] ipOctetsLSB = BitConverter.GetBytes(IP_LSB);
       byte[] ipOctetsMSB = BitConverter.GetBytes(IP_MSB);
 
-      string ret = string.Format("{0}.{1}.{2}.{3}", ipOctetsLSB[0], ipOctetsLSB[1], ipOctetsMSB[0], ipOctetsMSB[1]);
-      return ret;
+      return string.Format("{0}.{1}.{2}.{3}", ipOctetsLSB[0], ipOctetsLSB[1], ipOctetsMSB[0], ipOctetsMSB[1]);
     }
 
     private string getMACString(ushort MAC_HSB, ushort MAC_MSB, ushort MAC_LSB)
@@ -338,8 +337,7 @@ namespace IPChanger
 
       // The words are printed from LSB down to HSB, each low byte first. So MAC_HSB = 0xAABB,
       // MAC_MSB = 0xCCDD and MAC_LSB = 0xEEFF print as "FF-EE-DD-CC-BB-AA".
-      string ret = string.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", MACOctetsLSB[0], MACOctetsLSB[1], MACOctetsMSB[0], MACOctetsMSB[1], MACOctetsHSB[0], MACOctetsHSB[1]);
-      return ret;
+      return string.Format("{0:X2}-{1:X2}-{2:X2}-{3:X2}-{4:X2}-{5:X2}", MACOctetsLSB[0], MACOctetsLSB[1], MACOctetsMSB[0], MACOctetsMSB[1], MACOctetsHSB[0], MACOctetsHSB[1]);
     }
     #endregion
 
